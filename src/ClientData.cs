@@ -31,6 +31,7 @@ namespace SYROFEN
         protected int dataSizeToReceive = -1;
         protected byte[] dataSizeBuffer = new byte[4];
         protected int dataSizeBytesRead = 0;
+        protected int maxDataSize = 16 * 1024 * 1024;
 
         public ClientData()
         {
@@ -90,7 +91,7 @@ namespace SYROFEN
                     dataSizeToReceive = BitConverter.ToInt32(dataSizeBuffer, 0);
                     dataSizeBytesRead = 0;
 
-                    if (dataSizeToReceive < 0)
+                    if (dataSizeToReceive < 0 || dataSizeToReceive > maxDataSize)
                     {
                         Disconnect();
                         return;

@@ -89,10 +89,12 @@ namespace SYROFEN
             Assert.True(disconnected.Wait(WaitTime));
         }
 
-        [Fact]
-        public void NegativeLengthDisconnects()
+        [Theory]
+        [InlineData(-1)]
+        [InlineData(int.MaxValue)]
+        public void NegativeOrOversizedLengthDisconnects(int length)
         {
-            peer.Send(BitConverter.GetBytes(-1));
+            peer.Send(BitConverter.GetBytes(length));
 
             Assert.True(disconnected.Wait(WaitTime));
             Assert.False(client.TCPSocket.Connected);
