@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace SYROFEN
 {
@@ -53,7 +54,7 @@ namespace SYROFEN
 
             if (!TCPSocket.ReceiveAsync(recvArgs))
             {
-                ProcessData(recvArgs);
+                ThreadPool.QueueUserWorkItem(state => ProcessData(recvArgs));
             }
         }
 

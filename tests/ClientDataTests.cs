@@ -68,6 +68,17 @@ namespace SYROFEN
         }
 
         [Fact]
+        public void ReceivesAStreamThatArrivesFasterThanItIsRead()
+        {
+            int count = 0;
+            client.DataReceived += (sender, data) => Interlocked.Increment(ref count);
+
+            peer.Send(Enumerable.Repeat(Frame(new byte[60]), 100000).SelectMany(frame => frame).ToArray());
+
+            Assert.True(SpinWait.SpinUntil(() => count == 100000, WaitTime));
+        }
+
+        [Fact]
         public void SendDataFramesTheGivenLengthAndDoesNothingOnceClosed()
         {
             byte[] data = { 1, 2, 3, 4, 5 };
