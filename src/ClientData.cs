@@ -143,7 +143,10 @@ namespace SYROFEN
             sendArgs.SetBuffer(sendBuffer, 0, sendBuffer.Length);
             sendArgs.Completed += new EventHandler<SocketAsyncEventArgs>(DataSent);
 
-            TCPSocket.SendAsync(sendArgs);
+            if (!TCPSocket.SendAsync(sendArgs))
+            {
+                DataSent(TCPSocket, sendArgs);
+            }
         }
 
         protected void DataSent(object sender, SocketAsyncEventArgs e)
