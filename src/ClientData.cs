@@ -99,7 +99,7 @@ namespace SYROFEN
                     }
                 }
 
-                int bytesToCopy = (int)Math.Min(dataSizeToReceive - receiveBuffer.Length, (long)(e.BytesTransferred - pos));
+                int bytesToCopy = (int)Math.Min(dataSizeToReceive - receiveBuffer.Length, e.BytesTransferred - pos);
 
                 receiveBuffer.Write(e.Buffer, pos, bytesToCopy);
                 pos += bytesToCopy;
